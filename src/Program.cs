@@ -39,7 +39,7 @@ namespace SpriteFontMaker
             // The bitmap is cleared to transparent so only the white glyph is visible.
             g.Clear(Color.Transparent);
 
-            if (antialias == true)
+            if (antialias)
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             else
                 g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
@@ -81,7 +81,7 @@ namespace SpriteFontMaker
             // The size must be an integer, because int.Parse throws on anything else.
             var fontSize = int.Parse(args[3]);
             // Any value other than "antialias", in any letter case, selects single-bit rendering.
-            var antialias = args[4].ToLower() == "antialias" ? true : false;
+            var antialias = args[4].ToLower() == "antialias";
 
             var characters = args[5];
 
