@@ -45,7 +45,7 @@ namespace SpriteFontMaker
                 g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
 
             g.DrawString(
-                string.Format("{0}", ch),
+                ch.ToString(),
                 font,
                 whiteBrush,
                 new Rectangle(0, 0, charSize.Width, charSize.Height),
@@ -143,7 +143,7 @@ namespace SpriteFontMaker
                     {
                         // Each file is named after the decimal code of its character, so 'A'
                         // becomes 65.png.
-                        var pngFilename = string.Format("{0}{1}{2}.png", filename, "/", (int)kvPair.Key);
+                        var pngFilename = string.Format("{0}/{1}.png", filename, (int)kvPair.Key);
                         kvPair.Value.Save(pngFilename);
                         kvPair.Value.Dispose();
                         System.Console.WriteLine(
